@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.ServiceModel;
 using System.Text;
 using SmartConnectService_FAX_Library;
 using Xunit;
@@ -119,6 +120,24 @@ namespace SmartConnectService_FAX_Library.Tests
                 Assert.Equal("a.tif", file.FileName);
                 Assert.Equal(3, file.Length);
                 Assert.Equal("fax", new StreamReader(file.FileByteStream).ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void Client_UploadsAndDownloadsThroughAppConfigHost()
+        {
+            using (ServiceHost host = new ServiceHost(typeof(SmartConnectService_FAXLibrary)))
+            {
+                host.Open();
+                BasicHttpBinding binding = new BasicHttpBinding { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = int.MaxValue };
+                ChannelFactory<ISmartConnectService_FAXLibrary> factory = new ChannelFactory<ISmartConnectService_FAXLibrary>(binding, new EndpointAddress(host.BaseAddresses[0]));
+                ISmartConnectService_FAXLibrary client = factory.CreateChannel();
+                client.SetItem(_item);
+                client.UploadFile(new RemoteFileInfo { FileName = "a.tif", Length = 3, FileByteStream = new MemoryStream(Encoding.UTF8.GetBytes("fax")) });
+                RemoteFileInfo file = client.DownloadFile(new DownloadRequest { FileName = "a.tif" });
+                Assert.Equal(3, file.Length);
+                Assert.Equal("fax", new StreamReader(file.FileByteStream).ReadToEnd());
+                factory.Close();
             }
         }
     }
