@@ -14,7 +14,6 @@ namespace SmartConnectService_FAX_Library.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly SmartConnectService_FAXLibrary _service = new SmartConnectService_FAXLibrary();
         private readonly ItemInfo _item;
-        private readonly string _sdf;
 
         public ServiceTests()
         {
@@ -23,8 +22,7 @@ namespace SmartConnectService_FAX_Library.Tests
             _service.SetItem(_item);
             // Linux では Windows 形式の区切り "\\" もファイル名の一部になる
             Directory.CreateDirectory(_item.MyDocument + "\\Hikari FAX Denwa CTI\\");
-            _sdf = _item.AppData + "\\EVNENIA.JP\\ひかりFAX電話CTI\\hd_fax_cti.sdf";
-            File.WriteAllBytes(_sdf, new byte[0]);
+            File.WriteAllBytes(_item.AppData + "\\EVNENIA.JP\\ひかりFAX電話CTI\\hd_fax_cti.sdf", new byte[0]);
         }
 
         public void Dispose()
