@@ -119,6 +119,11 @@ namespace SmartConnectService_FAX_Library.Tests
                 Assert.Equal(3, file.Length);
                 Assert.Equal("fax", new StreamReader(file.FileByteStream).ReadToEnd());
             }
+            // フォルダーの外を指すファイル名は扱わない
+            File.WriteAllText(Path.Combine(_dir, "b.tif"), "b");
+            Assert.Null(_service.DownloadFile(new DownloadRequest { FileName = Path.Combine(_dir, "b.tif") }).FileByteStream);
+            Assert.Throws<UnauthorizedAccessException>(() => _service.UploadFile(new RemoteFileInfo { FileName = "../c.tif", FileByteStream = new MemoryStream() }));
+            Assert.False(File.Exists(Path.Combine(_dir, "c.tif")));
         }
 
         [Fact]

@@ -233,7 +233,7 @@ namespace SmartConnectService_FAX_Library
             RemoteFileInfo result = new RemoteFileInfo();
             try
             {
-                string filePath = System.IO.Path.Combine(info.MyDocument + "\\Hikari FAX Denwa CTI\\", request.FileName);
+                string filePath = CombineInFolder(info.MyDocument + "\\Hikari FAX Denwa CTI\\", request.FileName);
 
                 //ファイルの存在確認など
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(filePath);
@@ -263,7 +263,7 @@ namespace SmartConnectService_FAX_Library
             System.IO.FileStream targetStream = null;
             System.IO.Stream sourceStream = request.FileByteStream;
             string path = info.MyDocument + "\\Hikari FAX Denwa CTI\\";
-            string filePath = System.IO.Path.Combine(path, request.FileName);
+            string filePath = CombineInFolder(path, request.FileName);
 
             using (targetStream = new System.IO.FileStream(filePath, System.IO.FileMode.Create,
                System.IO.FileAccess.Write, System.IO.FileShare.None))
@@ -280,6 +280,15 @@ namespace SmartConnectService_FAX_Library
                 targetStream.Close();
                 sourceStream.Close();
             }
+        }
+
+        //フォルダーの外を指すファイル名は扱わない
+        private static string CombineInFolder(string folder, string fileName)
+        {
+            string filePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(folder, fileName));
+            if (!filePath.StartsWith(System.IO.Path.GetFullPath(folder), StringComparison.Ordinal))
+                throw new UnauthorizedAccessException(fileName);
+            return filePath;
         }
     }
 }
