@@ -111,8 +111,7 @@ namespace SmartConnectService_FAX_Library
         {
             try
             {
-                FileStream fs = File.OpenRead(filePath);
-                return fs;
+                return File.OpenRead(filePath);
             }
             catch (IOException e)
             {
@@ -152,13 +151,11 @@ namespace SmartConnectService_FAX_Library
             // 4KーBuffer
             byte[] buffer = new byte[4096];
             int len = 0;
-            int datasize = 0;
 
             while ((len = instream.Read(buffer, 0, 4096)) > 0)
             {
                 outstream.Write(buffer, 0, len);
                 Console.Write('.');
-                datasize += len;
             }
         }
 
