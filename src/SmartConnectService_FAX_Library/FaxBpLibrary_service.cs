@@ -148,7 +148,7 @@ namespace SmartConnectService_FAX_Library
 
         private static void CopyStream(System.IO.Stream instream, System.IO.Stream outstream)
         {
-            // 4KーBuffer
+            // 4K バッファ
             byte[] buffer = new byte[4096];
             int len = 0;
 
